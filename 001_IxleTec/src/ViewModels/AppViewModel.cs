@@ -43,7 +43,7 @@ public class AppViewModel : BaseViewModel
         // Clears the navigation stack first so the route change lands on MainPage without leftover
         // pages.
         await Shell.Current.Navigation.PopToRootAsync(false);
-        await Shell.Current.GoToAsync($"//{nameof(MainPage)}");
+        await Shell.Current.GoToAsync($"//{nameof(Views.MainPage)}");
     }
 
     private void OnPropertyChangedApp()

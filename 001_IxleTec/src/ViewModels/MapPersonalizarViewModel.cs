@@ -8,6 +8,7 @@ using Tallenix.Business.SAT;
 using Tallenix.DTO.Solicitud;
 using IxleTec.DTO.Solicitud;
 using IxleTec.Business.Constants;
+using Map = Maui.GoogleMaps.Map;
 
 namespace IxleTec.ViewModels
 {
@@ -124,7 +125,7 @@ namespace IxleTec.ViewModels
 		private void OnConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
 		{
 			OnPropertyChanged(nameof(Connectivity.ConnectionProfiles));
-			OnPropertyChanged(nameof(Connectivity.NetworkAccessInfo));
+			OnPropertyChanged(nameof(NetworkAccessInfo));
 		}
 
 		public async Task ProcesarDatos(CancellationToken cancellationToken = default)

@@ -1,5 +1,4 @@
 using IxleTec.ViewModels;
-using IxleTec.ViewModels.Interface;
 
 namespace IxleTec.Views;
 

@@ -42,13 +42,13 @@ namespace Tallenix.Code
         /// Any exception from one feature stops the rest of the collection, and features already
         /// added stay on the map.
         /// </summary>
-        public static void Process(Map mapa, FeatureCollection data, InfoColores[] colores, bool esRayos)
+        public static void Process(Map mapa, FeatureCollection data, InfoColores[] colores, bool isThunder)
         {
             try
             {
                 foreach (var item in data.Features)
                 {
-                    Process(mapa, item, colores, esRayos);
+                    Process(mapa, item, colores, isThunder);
                 }
             }
             catch (Exception ex)
