@@ -27,11 +27,16 @@ namespace IxleTec.Business.Constants
         }
 
         /// <summary>
+        /// Root of the alert service; the environment variable IXLETEC_SERVER_URL points it elsewhere.
+        /// </summary>
+        private static string ServerURL => System.Environment.GetEnvironmentVariable("IXLETEC_SERVER_URL") ?? "https://data.alerts.example/";
+
+        /// <summary>
         /// Sign-in endpoint, kept separate from the data endpoint.
         /// </summary>
         public static string LoginURL
         {
-            get => "https://data.alerts.example/loginAPP/";
+            get => ServerURL + "loginAPP/";
         }
 
         /// <summary>
@@ -40,7 +45,7 @@ namespace IxleTec.Business.Constants
         /// </summary>
         public static string AlertaURL
         {
-            get => "https://data.alerts.example/ApiAPP/";
+            get => ServerURL + "ApiAPP/";
         }
 
         public static string FilterShapes
