@@ -173,7 +173,7 @@ namespace IxleTec.Server
 
             public object Crear(Cliente cliente, string nombre, string lat, string lon)
             {
-                if (nombre == "" || !TryParse(lat, out var latitud) || !TryParse(lon, out var longitud))
+                if (nombre == "" || !TryPosition(lat, lon, out var latitud, out var longitud))
                 {
                     return new Dictionary<string, object> { ["0"] = new { msj = "Faltan datos para crear el SAT" }, ["idSAT"] = "" };
                 }
@@ -195,7 +195,7 @@ namespace IxleTec.Server
             public object[] Mover(Cliente cliente, string idSat, string lat, string lon)
             {
                 var sat = cliente.Sats.FirstOrDefault(s => Invariant(s.Id) == idSat);
-                if (sat == null || !TryParse(lat, out var latitud) || !TryParse(lon, out var longitud))
+                if (sat == null || !TryPosition(lat, lon, out var latitud, out var longitud))
                 {
                     return [];
                 }
@@ -294,7 +294,12 @@ namespace IxleTec.Server
 
         private static string Invariant(double value) => value.ToString(CultureInfo.InvariantCulture);
 
-        private static bool TryParse(string text, out double value) =>
-            double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        /// <summary>
+        /// A position on the globe: latitude within 90 degrees, longitude within 180.
+        /// </summary>
+        private static bool TryPosition(string lat, string lon, out double latitud, out double longitud) =>
+            double.TryParse(lat, NumberStyles.Float, CultureInfo.InvariantCulture, out latitud)
+            & double.TryParse(lon, NumberStyles.Float, CultureInfo.InvariantCulture, out longitud)
+            && Math.Abs(latitud) <= 90 && Math.Abs(longitud) <= 180;
     }
 }

@@ -36,7 +36,7 @@ namespace IxleTec.ViewModels
             }
             else
             {
-                await Shell.Current.GoToAsync(nameof(Views.LoginPage));
+                await Shell.Current.GoToAsync($"//{nameof(Views.LoginPage)}");
             }
             
         }

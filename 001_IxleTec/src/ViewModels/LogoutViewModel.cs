@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Plugin.Firebase.CloudMessaging;
 using IxleTec.Business.Constants;
 using IxleTec.Code;
@@ -40,8 +41,9 @@ namespace IxleTec.ViewModels
         {
             try
             {
-                Common.LogOff();
                 List<string?> _channels = Common.ConvertChannels(Preferences.Get(Constants.Channel, string.Empty));
+                Common.LogOff();
+                WeakReferenceMessenger.Default.Send(new MyAutenticar("Autenticar"));
                 if (_channels is not null && _channels.Count > 0)
                 {
                     foreach (string? s in _channels)

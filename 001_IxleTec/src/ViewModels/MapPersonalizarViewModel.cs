@@ -90,7 +90,7 @@ namespace IxleTec.ViewModels
 			}
 			else
 			{
-				await Shell.Current.GoToAsync($"{nameof(Views.LoginPage)}");
+				await Shell.Current.GoToAsync($"//{nameof(Views.LoginPage)}");
 			}
 		}
 
@@ -104,21 +104,21 @@ namespace IxleTec.ViewModels
 		private Task OnMapTypeStreetClicked()
 		{
 			Mapa.MapType = MapType.Street;
-			Preferences.Set(Constants.MapType, Mapa.MapType.ToString());
+			Preferences.Set(Constants.MapType, (int)Mapa.MapType);
 			return Task.CompletedTask;
 		}
 
 		private Task OnMapTypeSateliteClicked()
 		{
 			Mapa.MapType = MapType.Satellite;
-			Preferences.Set(Constants.MapType, Mapa.MapType.ToString());
+			Preferences.Set(Constants.MapType, (int)Mapa.MapType);
 			return Task.CompletedTask;
 		}
 
 		private Task OnMapTypeHybridClicked()
 		{
 			Mapa.MapType = MapType.Hybrid;
-			Preferences.Set(Constants.MapType, Mapa.MapType.ToString());
+			Preferences.Set(Constants.MapType, (int)Mapa.MapType);
 			return Task.CompletedTask;
 		}
 
