@@ -15,7 +15,7 @@ namespace IxleTec.Tests;
 /// <summary>
 /// The business proxies against the alert server stand-in.
 /// </summary>
-public class ProxyTests(AlertServerFixture server) : IClassFixture<AlertServerFixture>
+public class ProxyTests : IClassFixture<AlertServerFixture>
 {
     private static object Property(Feature feature, string name) => feature.Properties[name];
 
