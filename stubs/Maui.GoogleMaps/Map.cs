@@ -158,14 +158,8 @@ namespace Maui.GoogleMaps
     public static class AppHostBuilderExtensions
     {
         /// <summary>
-        /// Keeps the key the app was built with; there is no map service to hand it to.
+        /// There is no map service here to hand the key to.
         /// </summary>
-        public static MauiAppBuilder UseGoogleMaps(this MauiAppBuilder builder, string apiKey)
-        {
-            ApiKey = apiKey;
-            return builder;
-        }
-
-        public static string? ApiKey { get; private set; }
+        public static MauiAppBuilder UseGoogleMaps(this MauiAppBuilder builder, string apiKey) => builder;
     }
 }

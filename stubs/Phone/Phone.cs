@@ -256,8 +256,7 @@ public sealed class Phone
         {
             yield return found;
         }
-        var children = root is ContentView { Content: { } content } ? [content] : ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>();
-        foreach (var child in children)
+        foreach (var child in Children(root))
         {
             foreach (var item in Find<T>(child))
             {
@@ -265,6 +264,12 @@ public sealed class Phone
             }
         }
     }
+
+    /// <summary>
+    /// What is drawn inside an element; a content view draws the view bound to its content.
+    /// </summary>
+    private static IEnumerable<Element> Children(Element element) =>
+        element is ContentView { Content: { } content } ? [content] : ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>();
 
     private static bool Shown(Element element) =>
         element is not VisualElement { IsVisible: false } && (element.Parent == null || Shown(element.Parent));
@@ -328,8 +333,7 @@ public sealed class Phone
                 DescribeMap(map, screen, indent);
                 return;
         }
-        var children = element is ContentView { Content: { } content } ? [content] : ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>();
-        foreach (var child in children)
+        foreach (var child in Children(element))
         {
             Describe(child, screen, indent);
         }
