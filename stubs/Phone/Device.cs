@@ -158,8 +158,6 @@ public sealed class PhoneGeolocation : IGeolocation
 
     public bool IsEnabled => true;
 
-    public Location Position => _position;
-
     public event EventHandler<GeolocationLocationChangedEventArgs>? LocationChanged;
 
     public event EventHandler<GeolocationListeningFailedEventArgs>? ListeningFailed;
