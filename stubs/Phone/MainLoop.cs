@@ -43,6 +43,17 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherP
     }
 
     /// <summary>
+    /// Counts as work just done, so that Settle waits for what comes after it.
+    /// </summary>
+    public void Touch()
+    {
+        lock (_gate)
+        {
+            _lastWork = Now;
+        }
+    }
+
+    /// <summary>
     /// Runs the work on the main thread and waits for it, with what it throws.
     /// </summary>
     public void Invoke(Func<Task> work)

@@ -1,6 +1,7 @@
 // Stand-in for the phone: it starts the app as a phone's platform does (MauiProgram, a MauiContext,
 // the application's window and Shell), gives the shown elements a handler that carries the context,
 // shows the app's dialogs, and plays the user's part, one command per input line.
+using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using CommunityToolkit.Maui.Views;
@@ -20,6 +21,7 @@ public sealed class Phone
     private readonly Device _device;
     private readonly MainLoop _loop;
     private TaskCompletionSource<string?>? _prompt;
+    private int _requests;
     private Shell? _shell;
     private IMauiContext? _context;
 
@@ -28,6 +30,18 @@ public sealed class Phone
         _output = output;
         _device = new Device(Print);
         _loop = new MainLoop(ex => Print($"[unhandled] {ex.GetType().Name}: {ex.Message}"));
+        // The app's requests in flight keep the phone busy: their answers come back to the main loop.
+        ActivitySource.AddActivityListener(new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "System.Net.Http",
+            Sample = (ref ActivityCreationOptions<ActivityContext> options) => ActivitySamplingResult.PropagationData,
+            ActivityStarted = activity => Interlocked.Increment(ref _requests),
+            ActivityStopped = activity =>
+            {
+                Interlocked.Decrement(ref _requests);
+                _loop.Touch();
+            },
+        });
     }
 
     private Shell Shell => _shell!;
@@ -141,7 +155,7 @@ public sealed class Phone
         }
     }
 
-    private bool Busy() => _prompt == null && (CurrentPage()?.BindingContext as BaseViewModel)?.IsBusy == true;
+    private bool Busy() => _prompt == null && (Volatile.Read(ref _requests) > 0 || (CurrentPage()?.BindingContext as BaseViewModel)?.IsBusy == true);
 
     private void Settle() => _loop.Settle(Busy);
 
