@@ -1,5 +1,6 @@
 // Stand-in for the phone's device services, handed to MAUI Essentials through its own hooks:
-// preferences kept in a file, network, position, permissions, the browser and the settings screen.
+// preferences kept in a file, the secure store, network, position, permissions, the browser and the
+// settings screen.
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Maui.ApplicationModel;
@@ -13,8 +14,16 @@ namespace IxleTec.Phone;
 
 public sealed class Device(Action<string> print)
 {
-    public PhonePreferences Preferences { get; } = new(Environment.GetEnvironmentVariable("IXLETEC_PHONE_DATA")
-        ?? Path.Combine(Path.GetTempPath(), "ixletec-phone.json"));
+    private static string DataFile => Environment.GetEnvironmentVariable("IXLETEC_PHONE_DATA")
+        ?? Path.Combine(Path.GetTempPath(), "ixletec-phone.json");
+
+    public PhonePreferences Preferences { get; } = new(DataFile);
+
+    /// <summary>
+    /// Kept apart from the preferences, as a phone keeps it; a phone also encrypts it with a key only
+    /// the device holds, which this stand-in does not.
+    /// </summary>
+    public PhoneSecureStorage SecureStorage { get; } = new(DataFile + ".secure");
 
     public PhoneConnectivity Connectivity { get; } = new();
 
@@ -23,11 +32,17 @@ public sealed class Device(Action<string> print)
     public static PermissionStatus Permission { get; set; } = PermissionStatus.Granted;
 
     /// <summary>
+    /// Allowed only while the app is in use: location in the background stays denied.
+    /// </summary>
+    public static bool InUseOnly { get; set; }
+
+    /// <summary>
     /// Hands the device to Essentials; Permissions has no hook, so its platform checks are patched.
     /// </summary>
     public void Install(MainLoop loop)
     {
         SetHook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
+        SetHook(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", SecureStorage);
         SetHook(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
         SetHook(typeof(Microsoft.Maui.Devices.Sensors.Geolocation), "SetDefault", Geolocation);
         SetHook(typeof(Launcher), "SetDefault", new PhoneLauncher(print));
@@ -51,9 +66,9 @@ public sealed class Device(Action<string> print)
         }
     }
 
-    private static bool PermissionAnswer(ref Task<PermissionStatus> __result)
+    private static bool PermissionAnswer(object __instance, ref Task<PermissionStatus> __result)
     {
-        __result = Task.FromResult(Permission);
+        __result = Task.FromResult(InUseOnly && __instance is Permissions.LocationAlways ? PermissionStatus.Denied : Permission);
         return false;
     }
 
@@ -132,6 +147,28 @@ public sealed class PhonePreferences : IPreferences
     private void Save() => File.WriteAllText(_path, JsonConvert.SerializeObject(_values, Formatting.Indented));
 }
 
+public sealed class PhoneSecureStorage(string path) : ISecureStorage
+{
+    private readonly PhonePreferences _values = new(path);
+
+    public Task<string?> GetAsync(string key) => Task.FromResult(_values.Get<string?>(key, null));
+
+    public Task SetAsync(string key, string value)
+    {
+        _values.Set(key, value);
+        return Task.CompletedTask;
+    }
+
+    public bool Remove(string key)
+    {
+        var had = _values.ContainsKey(key);
+        _values.Remove(key);
+        return had;
+    }
+
+    public void RemoveAll() => _values.Clear();
+}
+
 public sealed class PhoneConnectivity : IConnectivity
 {
     public NetworkAccess NetworkAccess { get; private set; } = NetworkAccess.Internet;
@@ -164,7 +201,12 @@ public sealed class PhoneGeolocation : IGeolocation
 
     public Task<Location?> GetLastKnownLocationAsync() => Task.FromResult<Location?>(_position);
 
-    public Task<Location?> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => Task.FromResult<Location?>(_position);
+    /// <summary>
+    /// Without the location permission a phone refuses to give the position.
+    /// </summary>
+    public Task<Location?> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) =>
+        Device.Permission == PermissionStatus.Granted ? Task.FromResult<Location?>(_position)
+            : Task.FromException<Location?>(new PermissionException($"LocationWhenInUse permission was not granted: {Device.Permission}"));
 
     public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request)
     {

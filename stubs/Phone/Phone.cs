@@ -65,7 +65,7 @@ public sealed class Phone
         var language = Environment.GetEnvironmentVariable("IXLETEC_PHONE_LANGUAGE");
         if (!string.IsNullOrEmpty(language))
         {
-            CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(language);
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(language);
         }
         _device.Install(_loop);
         DependencyService.RegisterSingleton<IFontNamedSizeService>(new PhoneFontSizes());
@@ -209,7 +209,8 @@ public sealed class Phone
                 OnMain(() => _device.Connectivity.Switch(words[0] == "on"));
                 break;
             case "permission":
-                Device.Permission = words[0] == "granted" ? PermissionStatus.Granted : PermissionStatus.Denied;
+                Device.Permission = words[0] == "denied" ? PermissionStatus.Denied : PermissionStatus.Granted;
+                Device.InUseOnly = words[0] == "inuse";
                 break;
             case "wait":
                 _loop.Advance(TimeSpan.FromSeconds(Number(words[0])), Busy);
