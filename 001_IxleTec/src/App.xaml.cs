@@ -2,6 +2,9 @@ namespace IxleTec
 {
     public partial class App : Application
     {
+        [ThreadStatic]
+        private static bool reportando;
+
         public App()
         {
             InitializeComponent();
@@ -13,11 +16,24 @@ namespace IxleTec
             TaskScheduler.UnobservedTaskException += (sender, e) => Code.Common.ErrorRegister(e.Exception);
 
             // Fires for every thrown exception, including ones caught and handled later, so the
-            // log also records errors that were recovered from.
+            // log also records errors that were recovered from. What the report itself throws is
+            // not reported again, or the handler would call itself without end.
             AppDomain.CurrentDomain.FirstChanceException +=
                 (sender, e) =>
                 {
-                    Code.Common.ErrorRegister(e.Exception);
+                    if (reportando)
+                    {
+                        return;
+                    }
+                    reportando = true;
+                    try
+                    {
+                        Code.Common.ErrorRegister(e.Exception);
+                    }
+                    finally
+                    {
+                        reportando = false;
+                    }
                 };
 
 

@@ -148,6 +148,7 @@ namespace Maui.GoogleMaps
     public class Polygon
     {
         public IList<Position> Positions { get; } = [];
+        public IList<Position[]> Holes { get; } = [];
         public Color? StrokeColor { get; set; }
         public float StrokeWidth { get; set; }
         public Color? FillColor { get; set; }

@@ -30,16 +30,17 @@ public class GeoJsonProcessTests
         $"{{\"type\":\"Feature\",\"geometry\":{{\"type\":\"{geometry}\",\"coordinates\":{coordinates}}},\"properties\":{{{properties}}}}}";
 
     [Fact]
-    public void LevelPoints_PinColouredByLevelWithThreeRangesAndATopic()
+    public void LevelPoints_PinColouredByLevelWithARangeForEachRadiusGivenAndATopic()
     {
         var map = Draw(false,
             Feature("Point", "[-74.0,5.0]", "\"TWS\":\"Norte\",\"id_sat\":41,\"nivel\":2,\"raoc\":5,\"rma\":15,\"rca\":30"),
-            Feature("MultiPoint", "[[-74.1,4.1],[-74.2,4.2]]", "\"TWS\":\"Sur\",\"id_sat\":42,\"nivel\":3,\"raoc\":5,\"rma\":15,\"rca\":null"));
+            Feature("MultiPoint", "[[-74.1,4.1],[-74.2,4.2]]", "\"TWS\":\"Sur\",\"id_sat\":42,\"nivel\":3,\"raoc\":5,\"rma\":15,\"rca\":null"),
+            Feature("Point", "[-74.3,4.3]", "\"TWS\":\"Oeste\",\"id_sat\":43,\"nivel\":0,\"raoc\":5"));
 
-        Assert.Equal(["TWS: Norte", "TWS: Sur", "TWS: Sur"], map.Pins.Select(p => p.Label.Trim()));
+        Assert.Equal(["TWS: Norte", "TWS: Sur", "TWS: Sur", "TWS: Oeste"], map.Pins.Select(p => p.Label.Trim()));
         Assert.Equal([Color.FromArgb("#FF8000"), Color.FromArgb("#FF0000")], map.Pins.Take(2).Select(p => p.Icon!.Color));
         Assert.Equal((4.1, -74.1), (map.Pins[1].Position.Latitude, map.Pins[1].Position.Longitude));
-        Assert.Equal([5000.0, 15000, 30000, 5000, 15000, 5000, 15000], map.Circles.Select(c => c.Radius.Meters));
+        Assert.Equal([5000.0, 15000, 30000, 5000, 15000, 5000, 15000, 5000], map.Circles.Select(c => c.Radius.Meters));
         Assert.Contains("41", CrossFirebaseCloudMessaging.Current.Topics);
         Assert.Contains("42", CrossFirebaseCloudMessaging.Current.Topics);
     }

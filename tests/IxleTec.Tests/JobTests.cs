@@ -20,6 +20,7 @@ public sealed class JobTests : IAsyncLifetime
     {
         await _server.DisposeAsync();
         File.Delete(_data);
+        File.Delete(_data + ".secure");
     }
 
     private PhoneProcess Phone(params string[] settings) => new(_server.Url, _data, settings);
@@ -76,6 +77,7 @@ public sealed class JobTests : IAsyncLifetime
         Assert.Contains("footer: Usuario: fijo |", screen);
         Assert.Contains("button: Cliente\n", screen);
         Assert.Contains("polygon: 5,-74.1 5,-73.9 5.1,-73.9", screen);
+        Assert.DoesNotContain("fijo123", File.ReadAllText(_data));
     }
 
     [Fact]
@@ -146,13 +148,17 @@ public sealed class JobTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Map_PermissionDenied_ShowsConfiguracionThatOpensTheSettings()
+    public void Map_PermissionDenied_LoadsTheLayersAndShowsConfiguracionThatOpensTheSettings_InUseIsEnough()
     {
         using var phone = Phone();
-        phone.Do(SignIn);
-        var screen = phone.Do("permission denied", "click Centrar mapa", "click Configuración");
+        var screen = phone.Do(["permission denied", .. SignIn, "click Configuración"]);
+        Assert.Contains("pin: TWS: Zipaquira", screen);
+        Assert.DoesNotContain("[alert] Error", screen);
+        Assert.DoesNotContain("[unhandled]", screen);
         Assert.Contains("button: Configuración\n", screen);
         Assert.Contains("[opens] settings of IxleTec", screen);
+
+        Assert.Contains("button: Configuración (hidden)", phone.Do("permission inuse", "click Centrar mapa"));
     }
 
     [Fact]
@@ -167,7 +173,7 @@ public sealed class JobTests : IAsyncLifetime
     [Fact]
     public async Task Map_Movil_SendsThePhonesPositionAndShowsItsOwnPoint()
     {
-        using var phone = Phone("IXLETEC_PHONE_GPS=4.62,-74.08");
+        using var phone = Phone("IXLETEC_PHONE_GPS=4.62,-74.08", "IXLETEC_PHONE_LANGUAGE=fr-FR");
         var screen = phone.Do(SignInMovil);
         Assert.Contains("pin: TWS: Movil 1 fecha: 2026-12-13 14:05:00 at 4.62,-74.08 [#FF0000]", screen);
         Assert.DoesNotContain("button: Cliente\n", screen);
@@ -235,7 +241,7 @@ public sealed class JobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CustomPoints_DragMovesThePoint_AFailedMovePutsItBack()
+    public async Task CustomPoints_DragMovesThePoint_AFailedMovePutsItBack_AFailedCreateAlerts()
     {
         using var phone = Phone();
         phone.Do(SignIn);
@@ -246,6 +252,22 @@ public sealed class JobTests : IAsyncLifetime
         var screen = phone.Do("drag PER Bodega 95 -74.36");
         Assert.Contains("[alert] Error: Existio un error actualizando el TWS", screen);
         Assert.Contains("pin: PER Bodega at 4.82,-74.36", screen);
+
+        await _server.DisposeAsync();
+        screen = phone.Do("tap 4.9 -74.1", "Norte");
+        Assert.Contains("[alert] Error: Existio un error creando el TWS", screen);
+        Assert.DoesNotContain("[unhandled]", screen);
+    }
+
+    [Fact]
+    public async Task CustomPoints_OnAPhoneWithDecimalCommas_PositionsAreReadAndSentWithAPoint()
+    {
+        using var phone = Phone("IXLETEC_PHONE_LANGUAGE=fr-FR");
+        var screen = phone.Do([.. SignIn, "click Cliente", "drag PER Bodega 4.82 -74.36", "tap 4.9 -74.1", "Norte"]);
+        Assert.DoesNotContain("[alert]", screen);
+        Assert.Contains("pin: PER Bodega at 4.82,-74.36", screen);
+        var puntos = await new AlertasProxy().AlertasDataAsync(100, "");
+        Assert.Equal([("4.82", "-74.36"), ("4.9", "-74.1")], puntos.Where(p => p.Punto.StartsWith("PER")).Select(p => (p.Latitud, p.Longitud)));
     }
 
     [Fact]
@@ -279,6 +301,7 @@ public sealed class JobTests : IAsyncLifetime
         Assert.Contains("flyout: Home | TWS Monitoreados | Boletines de rayos | Contactenos | Login\n", screen);
         Assert.Contains("footer: Usuario:  |", screen);
         Assert.Contains("topics: keraunos\n", screen);
+        Assert.DoesNotContain("fijo123", File.ReadAllText(_data + ".secure"));
     }
 
     [Fact]

@@ -23,9 +23,9 @@ namespace IxleTec.Code
             get
             {
                 // Signed in only when user, password and both server ids are stored; -1 marks an
-                // id as absent.
+                // id as absent. The password is kept in the secure store, not in the preferences.
                 string Username = Preferences.Get(Constants.User, string.Empty);
-                string Password = Preferences.Get(Constants.Password, string.Empty);
+                string Password = SecureStorage.Default.GetAsync(Constants.Password).GetAwaiter().GetResult();
                 int SatMovil = Preferences.Get(Constants.SATMovil, -1);
                 int IdCliente = Preferences.Get(Constants.IdCliente, -1);
 
@@ -78,7 +78,7 @@ namespace IxleTec.Code
         {
             Preferences.Clear();
             Preferences.Set(Constants.User, string.Empty);
-            Preferences.Set(Constants.Password, string.Empty);
+            SecureStorage.Default.Remove(Constants.Password);
             Preferences.Set(Constants.IdCliente, -1);
             Preferences.Set(Constants.SATMovil, -1);
             Preferences.Set(Constants.IdTWS, string.Empty);

@@ -20,7 +20,11 @@ namespace IxleTec.ViewModels
         public bool IsBusy 
         { 
             get => isBusy; 
-            set => SetProperty(ref isBusy, value); 
+            set
+            {
+                if (SetProperty(ref isBusy, value))
+                    OnPropertyChanged(nameof(IsNotBusy));
+            }
         }
 
         /// <summary>
@@ -98,7 +102,7 @@ namespace IxleTec.ViewModels
             PermissionStatus statusWhenInUse = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
 
             if (statusWhenInUse == PermissionStatus.Granted)
-                return status;
+                return statusWhenInUse;
 
             status = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
             return status;

@@ -89,7 +89,7 @@ namespace IxleTec.ViewModels
                     if(result is not null)
                     {
                         Preferences.Set(Constants.User, trimmedUser);
-                        Preferences.Set(Constants.Password, trimmedPassword);
+                        await SecureStorage.Default.SetAsync(Constants.Password, trimmedPassword);
                         string jsonUser = JsonConvert.SerializeObject(result);
 
                         ShellNavigationQueryParameters navigationParameters = new ShellNavigationQueryParameters

@@ -8,6 +8,7 @@ using Tallenix.Business.SAT;
 using Tallenix.DTO.Solicitud;
 using IxleTec.DTO.Solicitud;
 using IxleTec.Business.Constants;
+using System.Globalization;
 using Map = Maui.GoogleMaps.Map;
 
 namespace IxleTec.ViewModels
@@ -160,6 +161,10 @@ namespace IxleTec.ViewModels
 						int mapType = Preferences.Get(Constants.MapType, 2);
 						Mapa.MapType = (MapType)mapType;
 
+						// Removed first, so a page that appears again does not get each handler twice.
+						Mapa.MapClicked -= OnMapClicked;
+						Mapa.PinDragEnd -= OnPinDragEnd;
+						Mapa.PinDragStart -= OnPinDragStart;
 						Mapa.MapClicked += OnMapClicked;
 						Mapa.PinDragEnd += OnPinDragEnd;
 						Mapa.PinDragStart += OnPinDragStart;
@@ -184,7 +189,7 @@ namespace IxleTec.ViewModels
 									Pin pin = new()
 									{
 										Label = a.Punto,
-										Position = new Position(double.Parse(a.Latitud), double.Parse(a.Longitud)),
+										Position = new Position(double.Parse(a.Latitud, CultureInfo.InvariantCulture), double.Parse(a.Longitud, CultureInfo.InvariantCulture)),
 										Tag = a.IdSat
 									};
 									Mapa.Pins.Add(pin);
@@ -242,9 +247,17 @@ namespace IxleTec.ViewModels
 					// filter in ProcesarDatos matches.
 					string nameTWS = $"{Prefijo} {result}";
 					SatProxy proxy = new SatProxy();
-					CreateSatResponse response = await proxy.CreateAsync(new CreateSat { IdCliente = IdCliente.ToString(), Lat = e.Point.Latitude.ToString(), Lon = e.Point.Longitude.ToString(), Sat = nameTWS });
-					// Success is detected only by this text in the server message; any other reply
-					// is treated as a failed creation.
+					CreateSatResponse response = null;
+					try
+					{
+						response = await proxy.CreateAsync(new CreateSat { IdCliente = IdCliente.ToString(), Lat = e.Point.Latitude.ToString(CultureInfo.InvariantCulture), Lon = e.Point.Longitude.ToString(CultureInfo.InvariantCulture), Sat = nameTWS });
+					}
+					catch (Exception exc)
+					{
+						Code.Common.ErrorRegister(exc);
+					}
+					// Success is detected only by this text in the server message; any other reply,
+					// or none, is treated as a failed creation.
 					if (response != null && response.Mensaje != null && response.Mensaje.Msj.Contains("SAT creado"))
 					{
 						Pin pin = new Pin
@@ -285,8 +298,8 @@ namespace IxleTec.ViewModels
 					{
 						IdCliente = IdCliente.ToString(),
 						IdSAT = id.ToString(),
-						Lat = e.Pin.Position.Latitude.ToString("0.000000000"),
-						Lon = e.Pin.Position.Longitude.ToString("0.000000000")
+						Lat = e.Pin.Position.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
+						Lon = e.Pin.Position.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture)
 					});
 				}
 				catch (Exception exc)

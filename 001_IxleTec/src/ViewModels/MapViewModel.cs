@@ -23,6 +23,7 @@ using Map = Maui.GoogleMaps.Map;
 using CommunityToolkit.Mvvm.Input;
 using IxleTec.DTO.Solicitud;
 using Microsoft.Maui.Storage;
+using System.Globalization;
 
 
 namespace IxleTec.ViewModels;
@@ -271,6 +272,13 @@ public class MapViewModel : BaseViewModel
         // below always reaches the loading branch, even before any login content has arrived.
         Lat = 0;
         Lon = 0;
+        // What OnDisappearing stopped starts again; the first run starts the tracking itself.
+        Connectivity.ConnectivityChanged -= OnConnectivityChanged;
+        Connectivity.ConnectivityChanged += OnConnectivityChanged;
+        if (!IsFirstrun)
+        {
+            OnStartListening().ConfigureAwait(false);
+        }
         if (IsAuthenticated)
         {
             timer = Dispatcher.GetForCurrentThread()
@@ -293,9 +301,7 @@ public class MapViewModel : BaseViewModel
 
     public void OnDisappearing()
     {
-        // This mirrors the subscription made in the constructor. After the page disappears and
-        // reappears, connectivity changes are no longer raised, because OnAppearing does not
-        // subscribe again.
+        // This mirrors the subscription made in the constructor; OnAppearing subscribes again.
         Connectivity.ConnectivityChanged -= OnConnectivityChanged;
         OnStopListening();
     }
@@ -335,11 +341,9 @@ public class MapViewModel : BaseViewModel
                 var data = JsonConvert.DeserializeObject<LoginInfoDto>(content);
                 if (data != null)
                 {
-                    // double.Parse uses the current culture. If the device culture uses a comma as
-                    // the decimal separator, a value such as "4.62" can be parsed wrongly or
-                    // throw.
-                    Lat = double.Parse(data.Lat);
-                    Lon = double.Parse(data.Lon);
+                    // The server writes decimals with a point, whatever the device's culture.
+                    Lat = double.Parse(data.Lat, CultureInfo.InvariantCulture);
+                    Lon = double.Parse(data.Lon, CultureInfo.InvariantCulture);
                     Tipo = data.Tipo;
                     var shapes = data.Shapes;
                     CantidadTWS = data.CtdTws;
@@ -452,7 +456,17 @@ public class MapViewModel : BaseViewModel
                     CantidadTWS = Preferences.Get(Constants.CantidadTWS, 0);
                     IsPersonalizacion = CantidadTWS > 0;
 
-                    var location = await GetCurrentLocation();
+                    // Without the permission or a position the layers still load, and the first
+                    // run centres the map on Bogotá.
+                    Location location = null;
+                    try
+                    {
+                        location = await GetCurrentLocation();
+                    }
+                    catch (Exception ex)
+                    {
+                        Common.ErrorRegister(ex);
+                    }
 
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
@@ -467,12 +481,15 @@ public class MapViewModel : BaseViewModel
                         // The first successful run centres the map on the user's position only
                         // when that position is inside the South America box. Otherwise it centres
                         // on the same Bogotá view the constructor uses. The run also starts
-                        // continuous location tracking once, and later runs leave the camera where
-                        // it is.
+                        // continuous location tracking, which OnAppearing restarts after the page
+                        // was hidden, and later runs leave the camera where it is.
                         if (IsFirstrun)
                         {
-                            Lat = location.Latitude;
-                            Lon = location.Longitude;
+                            if (location != null)
+                            {
+                                Lat = location.Latitude;
+                                Lon = location.Longitude;
+                            }
 
                             if (UsuarioEstaEnSudamerica(location))
                             {
@@ -609,8 +626,8 @@ public class MapViewModel : BaseViewModel
                         var data = new ActualizarSat
                         {
                             IdCliente = idCliente.ToString(),
-                            Lat = location.Latitude.ToString("0.000000000"),
-                            Lon = location.Longitude.ToString("0.000000000"),
+                            Lat = location.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
+                            Lon = location.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture),
                             IdSAT = idSAT.ToString()
                         };
 
@@ -857,8 +874,8 @@ public class MapViewModel : BaseViewModel
             var data = new ActualizarSat
             {
                 IdCliente = idCliente.ToString(),
-                Lat = e.Location.Latitude.ToString("0.000000000"),
-                Lon = e.Location.Longitude.ToString("0.000000000"),
+                Lat = e.Location.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
+                Lon = e.Location.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture),
                 IdSAT = idSAT.ToString()
             };
 

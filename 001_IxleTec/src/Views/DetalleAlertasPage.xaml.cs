@@ -9,19 +9,19 @@ public partial class DetalleAlertasPage : BaseContentPage<DetalleAlertasViewMode
         InitializeComponent();
     }
     
-    protected override void OnAppearing()
+    protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // Blocks until the view model's load completes.
-        BindingContext?.OnAppearing().GetAwaiter().GetResult();
+        // Awaited, not waited on: blocking the UI thread would keep the view model's continuation
+        // from ever running.
+        await (BindingContext?.OnAppearing() ?? Task.CompletedTask);
     }
 
-    private void OnRefresh(object sender, EventArgs e)
+    private async void OnRefresh(object sender, EventArgs e)
     {
         var list = (ListView)sender;
-        // The load finishes before the next line runs, so the spinner is cleared only after the
-        // data has reloaded.
-        BindingContext?.OnAppearing().GetAwaiter().GetResult();
+        // The spinner is cleared once the view model's OnAppearing has finished.
+        await (BindingContext?.OnAppearing() ?? Task.CompletedTask);
         list.IsRefreshing = false;
     }
 }

@@ -216,11 +216,15 @@ namespace Tallenix.Code
             {
                 var polyline = CreateShape(properties, colores);
 
-                // Every ring is flattened into one outline, so holes are drawn as part of the
-                // outer edge. Distinct also removes the closing point that repeats the first one.
-                foreach (var item1 in item.Coordinates.SelectMany(x => x.Coordinates).Distinct())
+                // The first ring is the outline and the others are holes. Distinct also removes the
+                // closing point that repeats the first one.
+                foreach (var item1 in item.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
                 {
                     polyline.Positions.Add(new Position(item1.Latitude, item1.Longitude));
+                }
+                foreach (var hole in item.Coordinates.Skip(1))
+                {
+                    polyline.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
                 }
 
                 try
@@ -297,9 +301,13 @@ namespace Tallenix.Code
             var polygon = (GeoJSON.Net.Geometry.Polygon)d;
             var polyline = CreateShape(properties, colores);
 
-            foreach (var item1 in polygon.Coordinates.SelectMany(x => x.Coordinates).Distinct())
+            foreach (var item1 in polygon.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
             {
                 polyline.Positions.Add(new Position(item1.Latitude, item1.Longitude));
+            }
+            foreach (var hole in polygon.Coordinates.Skip(1))
+            {
+                polyline.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
             }
 
             try
@@ -440,13 +448,13 @@ namespace Tallenix.Code
         }
 
         /// <summary>
-        /// The key must be present even when its value is null, because the indexer throws on a
-        /// missing key. The value is in kilometres: "2.5" gives a 2500 m radius. Parsing uses the
-        /// current culture, so a decimal point may be read differently depending on locale.
+        /// A missing key or a null value gives no circle. The value is in kilometres: "2.5" gives a
+        /// 2500 m radius. Parsing uses the current culture, so a decimal point may be read
+        /// differently depending on locale.
         /// </summary>
         private static Circle? CreateCircule(Position pos, IDictionary<string, object> properties, string tipo, int zIndex)
         {
-            if (properties[tipo] != null)
+            if (properties.TryGetValue(tipo, out object? radio) && radio != null)
             {
                 var circule = new Circle
                 {
