@@ -470,10 +470,9 @@ public class MapViewModel : BaseViewModel
 
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
-                        // This lambda runs on the main thread and blocks it while it waits for the
-                        // permission check.
-                        if (CheckAndRequestLocationPermission().GetAwaiter().GetResult() ==
-                            PermissionStatus.Granted)
+                        // The permission checked above: asking again here would block the main
+                        // thread, which the permission dialog needs to answer.
+                        if (permission == PermissionStatus.Granted)
                         {
                             Mapa.MyLocationEnabled = true;
                         }
