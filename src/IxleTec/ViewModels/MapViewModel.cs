@@ -21,6 +21,7 @@ using CommunityToolkit.Maui.Views;
 using MapType = Maui.GoogleMaps.MapType;
 using Map = Maui.GoogleMaps.Map;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using IxleTec.DTO.Solicitud;
 using Microsoft.Maui.Storage;
 using System.Globalization;
@@ -189,8 +190,7 @@ public class MapViewModel : BaseViewModel
         IsFirstrun = true;
         IsRunning = false;
 
-        CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Register<MyInformacionBoton>(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default, this, (r,
-            m) =>
+        WeakReferenceMessenger.Default.Register<MyInformacionBoton>(this, (r, m) =>
         {
             try
             {
@@ -418,9 +418,7 @@ public class MapViewModel : BaseViewModel
 
             if (Connectivity.NetworkAccess == NetworkAccess.None)
             {
-                var c = Application.Current;
-
-                var mainPage = c?.Windows.FirstOrDefault()?.Page;
+                var mainPage = Application.Current?.Windows.FirstOrDefault()?.Page;
 
                 if (mainPage == null)
                 {

@@ -15,9 +15,8 @@ namespace Tallenix.Business.Login
     {
         public async Task<LoginInfoDto[]> LoginAsync(LoginDto loginDTO, CancellationToken cancellationToken = default)
         {
-            var model = loginDTO;
             // The service answers with an array of login records, not a single object.
-            return await SendRequestAsync<LoginInfoDto[]>(Constants.LoginURL, model, method: HttpMethod.Post, cancellationToken);
+            return await SendRequestAsync<LoginInfoDto[]>(Constants.LoginURL, loginDTO, method: HttpMethod.Post, cancellationToken);
         }
 
     }

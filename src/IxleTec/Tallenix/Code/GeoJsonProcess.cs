@@ -333,9 +333,7 @@ namespace Tallenix.Code
         /// </summary>
         private static Color ColorNivel(IDictionary<string, object> properties, InfoColores[] colores)
         {
-            object obj = null;
-
-            if (properties.TryGetValue("nivel", out obj))
+            if (properties.TryGetValue("nivel", out object? obj))
             {
                 return ColoresUtility.ObtenerColor(colores, obj.ToString()!);
             }
@@ -347,9 +345,7 @@ namespace Tallenix.Code
         /// </summary>
         private static object? TagProperties(IDictionary<string, object> properties)
         {
-            object obj = null;
-
-            if (properties.TryGetValue("propiedades", out obj))
+            if (properties.TryGetValue("propiedades", out object? obj))
             {
                 return obj;
             }
@@ -375,8 +371,7 @@ namespace Tallenix.Code
             {
                 if (esRayo)
                 {
-                    var x1 = properties["fecha"];
-                    stb.Append(string.Format("fecha: {0}", x1.ToString()));
+                    stb.Append(string.Format("fecha: {0}", properties["fecha"].ToString()));
                 }
                 else
                 {
@@ -409,14 +404,12 @@ namespace Tallenix.Code
             {
                 if (esRayo)
                 {
-                    var x1 = properties["fecha"];
-                    stb.Append(string.Format("fecha: {0}", x1.ToString()));
+                    stb.Append(string.Format("fecha: {0}", properties["fecha"].ToString()));
                 }
                 else
                 {
                     // Non-lightning points must carry "TWS", or an indexer exception is thrown.
-                    var x1 = properties["TWS"];
-                    stb.Append(string.Format("{0}", x1.ToString()));
+                    stb.Append(string.Format("{0}", properties["TWS"].ToString()));
                 }
             }
 
@@ -499,8 +492,7 @@ namespace Tallenix.Code
         /// </summary>
         private static string Channel(IDictionary<string, object> properties)
         {
-            object obj = null;
-            if (properties.TryGetValue("id_sat", out obj))
+            if (properties.TryGetValue("id_sat", out object? obj))
             {
                 return obj.ToString()!;
             }
