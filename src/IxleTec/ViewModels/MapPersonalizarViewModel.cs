@@ -64,9 +64,9 @@ namespace IxleTec.ViewModels
 
 			try
 			{
-				// The default 2 is cast straight to MapType. If reading or moving fails, the catch
-				// falls back to Hybrid and stores it as an int.
-				int mapType = Preferences.Get(Constants.MapType, 2);
+				// The stored int, Hybrid by default, is cast straight to MapType. If reading or moving
+				// fails, the catch falls back to Hybrid and stores it as an int.
+				int mapType = Preferences.Get(Constants.MapType, (int)MapType.Hybrid);
 				Mapa.MapType = (MapType)mapType;
 				Mapa.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(4.624335, -74.063644), Distance.FromKilometers(500)), true);
 			}
@@ -158,7 +158,7 @@ namespace IxleTec.ViewModels
 						Mapa.UiSettings.MapToolbarEnabled = false;
 						Mapa.UiSettings.ZoomControlsEnabled = false;
 
-						int mapType = Preferences.Get(Constants.MapType, 2);
+						int mapType = Preferences.Get(Constants.MapType, (int)MapType.Hybrid);
 						Mapa.MapType = (MapType)mapType;
 
 						// Removed first, so a page that appears again does not get each handler twice.
@@ -298,8 +298,8 @@ namespace IxleTec.ViewModels
 					{
 						IdCliente = IdCliente.ToString(),
 						IdSAT = id.ToString(),
-						Lat = e.Pin.Position.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
-						Lon = e.Pin.Position.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture)
+						Lat = e.Pin.Position.Latitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture),
+						Lon = e.Pin.Position.Longitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture)
 					});
 				}
 				catch (Exception exc)

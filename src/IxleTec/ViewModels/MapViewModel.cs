@@ -148,9 +148,10 @@ public class MapViewModel : BaseViewModel
         Mapa.UiSettings.ZoomControlsEnabled = false;
         try
         {
-            // The default of 2 is cast directly to MapType, so its meaning depends on the enum's
-            // numeric values. Whatever value is stored here is applied without checking it.
-            var mt = Preferences.Get(Constants.MapType, 2);
+            // The stored int, Hybrid by default, is cast directly to MapType, so its meaning
+            // depends on the enum's numeric values. Whatever value is stored here is applied
+            // without checking it.
+            var mt = Preferences.Get(Constants.MapType, (int)MapType.Hybrid);
             Mapa.MapType = (MapType)mt;
             Mapa.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(4.624335, -74.063644), //Bogotá
             Distance.FromKilometers(500)));
@@ -623,8 +624,8 @@ public class MapViewModel : BaseViewModel
                         var data = new ActualizarSat
                         {
                             IdCliente = idCliente.ToString(),
-                            Lat = location.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
-                            Lon = location.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture),
+                            Lat = location.Latitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture),
+                            Lon = location.Longitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture),
                             IdSAT = idSAT.ToString()
                         };
 
@@ -871,8 +872,8 @@ public class MapViewModel : BaseViewModel
             var data = new ActualizarSat
             {
                 IdCliente = idCliente.ToString(),
-                Lat = e.Location.Latitude.ToString("0.000000000", CultureInfo.InvariantCulture),
-                Lon = e.Location.Longitude.ToString("0.000000000", CultureInfo.InvariantCulture),
+                Lat = e.Location.Latitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture),
+                Lon = e.Location.Longitude.ToString(Common.FormatoLatLong, CultureInfo.InvariantCulture),
                 IdSAT = idSAT.ToString()
             };
 
