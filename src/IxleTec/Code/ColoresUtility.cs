@@ -20,9 +20,9 @@ namespace IxleTec.Code
         /// </summary>
         public static Color ObtenerColor(InfoColores[] infoColores, int nivel)
         {
-            foreach (InfoColores Colores in infoColores)
+            foreach (InfoColores info in infoColores)
             {
-                string[] colores = Colores.Colores.Split(',');
+                string[] colores = info.Colores.Split(',');
 
                 // Negative levels and levels past every list fall through to the default.
                 if (nivel >= 0 && nivel < colores.Length && colores[nivel] != null)

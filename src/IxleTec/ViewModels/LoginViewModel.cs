@@ -142,9 +142,9 @@ namespace IxleTec.ViewModels
         private async Task OpenContactsUrlAsync()
         {
             // Define the contact URL
-            string getConctactsUrl = "https://www.thunder-services.example/conocenos/encuentranos/";
+            string contactsUrl = "https://www.thunder-services.example/conocenos/encuentranos/";
             // Open the URL using Launcher
-            await Launcher.OpenAsync(getConctactsUrl);
+            await Launcher.OpenAsync(contactsUrl);
         }
 
 

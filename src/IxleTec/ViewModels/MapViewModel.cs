@@ -514,7 +514,7 @@ public class MapViewModel : BaseViewModel
                     // are requested, so alerts are computed for the current position.
                     if (Tipo.Equals("Movil", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        await CreateSATMovil(cancellationToken);
+                        await ActualizarSATMovil(cancellationToken);
                     }
 
                     var colores = await coloresTask;
@@ -606,7 +606,7 @@ public class MapViewModel : BaseViewModel
     /// other than the -1 default has been stored. The method returns true only after the server
     /// call completes. Every failure is logged and returns false.
     /// </summary>
-    private async Task<bool> CreateSATMovil(CancellationToken cancellationToken)
+    private async Task<bool> ActualizarSATMovil(CancellationToken cancellationToken)
     {
         try
         {

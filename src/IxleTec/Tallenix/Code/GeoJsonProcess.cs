@@ -57,29 +57,29 @@ namespace Tallenix.Code
             }
         }
 
-        private static void Process(Map mapa, Feature d, InfoColores[] colores, bool esRayos)
+        private static void Process(Map mapa, Feature feature, InfoColores[] colores, bool esRayos)
         {
             // Unknown geometry types are skipped silently, while nested collections throw and end
             // the whole batch through the outer catch.
-            switch (d.Geometry.Type)
+            switch (feature.Geometry.Type)
             {
                 case GeoJSONObjectType.LineString:
-                    ProcessLineString(mapa, d.Geometry, d.Properties, colores);
+                    ProcessLineString(mapa, feature.Geometry, feature.Properties, colores);
                     break;
                 case GeoJSONObjectType.Point:
-                    ProcessPoint(mapa, d.Geometry, d.Properties, colores, esRayos);
+                    ProcessPoint(mapa, feature.Geometry, feature.Properties, colores, esRayos);
                     break;
                 case GeoJSONObjectType.Polygon:
-                    ProcessPolygon(mapa, d.Geometry, d.Properties, colores);
+                    ProcessPolygon(mapa, feature.Geometry, feature.Properties, colores);
                     break;
                 case GeoJSONObjectType.MultiLineString:
-                    ProcessMultiLineString(mapa, d.Geometry, d.Properties, colores);
+                    ProcessMultiLineString(mapa, feature.Geometry, feature.Properties, colores);
                     break;
                 case GeoJSONObjectType.MultiPoint:
-                    ProcessMultiPoint(mapa, d.Geometry, d.Properties, colores, esRayos);
+                    ProcessMultiPoint(mapa, feature.Geometry, feature.Properties, colores, esRayos);
                     break;
                 case GeoJSONObjectType.MultiPolygon:
-                    ProcessMultiPolygon(mapa, d.Geometry, d.Properties, colores);
+                    ProcessMultiPolygon(mapa, feature.Geometry, feature.Properties, colores);
                     break;
                 case GeoJSONObjectType.GeometryCollection:
                 case GeoJSONObjectType.Feature:
@@ -90,9 +90,9 @@ namespace Tallenix.Code
             }
         }
 
-        private static void ProcessLineString(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores)
+        private static void ProcessLineString(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores)
         {
-            var line = (LineString)d;
+            var line = (LineString)geometry;
             var polyline = CreateLine(properties, colores);
             foreach (var item in line.Coordinates)
             {
@@ -119,17 +119,17 @@ namespace Tallenix.Code
             }
         }
 
-        private static void ProcessMultiLineString(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores)
+        private static void ProcessMultiLineString(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores)
         {
-            var multiLine = (MultiLineString)d;
+            var multiLine = (MultiLineString)geometry;
             foreach (var item in multiLine.Coordinates)
             {
                 // Each part of a multi-line becomes its own polyline, and subscribe runs once per
                 // part, not once per feature.
                 var polyline = CreateLine(properties, colores);
-                foreach (var item1 in item.Coordinates)
+                foreach (var coordinate in item.Coordinates)
                 {
-                    polyline.Positions.Add(new Position(item1.Latitude, item1.Longitude));
+                    polyline.Positions.Add(new Position(coordinate.Latitude, coordinate.Longitude));
                 }
 
                 try
@@ -148,9 +148,9 @@ namespace Tallenix.Code
             }
         }
 
-        private static void ProcessMultiPoint(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores, bool esRayos)
+        private static void ProcessMultiPoint(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores, bool esRayos)
         {
-            var multipoint = (GeoJSON.Net.Geometry.MultiPoint)d;
+            var multipoint = (GeoJSON.Net.Geometry.MultiPoint)geometry;
             // A null coordinate list adds nothing and subscribes to nothing.
             if (multipoint.Coordinates != null)
                 foreach (var item in multipoint.Coordinates)
@@ -186,9 +186,9 @@ namespace Tallenix.Code
                         MainThread.BeginInvokeOnMainThread(() =>
                         {
                             mapa.Pins.Add(pin);
-                            foreach (var c1 in circules.Where(c => c != null))
+                            foreach (var circle in circules.Where(c => c != null))
                             {
-                                mapa.Circles.Add(c1!);
+                                mapa.Circles.Add(circle!);
                             }
                             if (!esRayos)
                             {
@@ -209,22 +209,22 @@ namespace Tallenix.Code
                     }
                 }
         }
-        private static void ProcessMultiPolygon(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores)
+        private static void ProcessMultiPolygon(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores)
         {
-            var mulltiPolygon = (MultiPolygon)d;
-            foreach (var item in mulltiPolygon.Coordinates)
+            var multiPolygon = (MultiPolygon)geometry;
+            foreach (var item in multiPolygon.Coordinates)
             {
-                var polyline = CreateShape(properties, colores);
+                var shape = CreateShape(properties, colores);
 
                 // The first ring is the outline and the others are holes. Distinct also removes the
                 // closing point that repeats the first one.
-                foreach (var item1 in item.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
+                foreach (var coordinate in item.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
                 {
-                    polyline.Positions.Add(new Position(item1.Latitude, item1.Longitude));
+                    shape.Positions.Add(new Position(coordinate.Latitude, coordinate.Longitude));
                 }
                 foreach (var hole in item.Coordinates.Skip(1))
                 {
-                    polyline.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
+                    shape.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
                 }
 
                 try
@@ -232,7 +232,7 @@ namespace Tallenix.Code
                     _semaphore.Wait();
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
-                        mapa.Polygons.Add(polyline);
+                        mapa.Polygons.Add(shape);
                     });
                     Subscribe(properties);
                 }
@@ -243,9 +243,9 @@ namespace Tallenix.Code
             }
         }
 
-        private static void ProcessPoint(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores, bool esRayos)
+        private static void ProcessPoint(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores, bool esRayos)
         {
-            var point = (GeoJSON.Net.Geometry.Point)d;
+            var point = (GeoJSON.Net.Geometry.Point)geometry;
             var pin = new Pin
             {
                 Label = TagLabel(properties, esRayos),
@@ -296,18 +296,18 @@ namespace Tallenix.Code
 
         }
 
-        private static void ProcessPolygon(Map mapa, IGeometryObject d, IDictionary<string, object> properties, InfoColores[] colores)
+        private static void ProcessPolygon(Map mapa, IGeometryObject geometry, IDictionary<string, object> properties, InfoColores[] colores)
         {
-            var polygon = (GeoJSON.Net.Geometry.Polygon)d;
-            var polyline = CreateShape(properties, colores);
+            var polygon = (GeoJSON.Net.Geometry.Polygon)geometry;
+            var shape = CreateShape(properties, colores);
 
-            foreach (var item1 in polygon.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
+            foreach (var coordinate in polygon.Coordinates.Take(1).SelectMany(x => x.Coordinates).Distinct())
             {
-                polyline.Positions.Add(new Position(item1.Latitude, item1.Longitude));
+                shape.Positions.Add(new Position(coordinate.Latitude, coordinate.Longitude));
             }
             foreach (var hole in polygon.Coordinates.Skip(1))
             {
-                polyline.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
+                shape.Holes.Add([.. hole.Coordinates.Distinct().Select(x => new Position(x.Latitude, x.Longitude))]);
             }
 
             try
@@ -315,7 +315,7 @@ namespace Tallenix.Code
                 _semaphore.Wait();
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    mapa.Polygons.Add(polyline);
+                    mapa.Polygons.Add(shape);
                 });
                 Subscribe(properties);
             }
